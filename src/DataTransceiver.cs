@@ -521,14 +521,15 @@ namespace Communicate {
         }
 
         /// <summary>
-        /// Unlike Disconnect, this leaves _bConnected true, so a later Connect2Server call skips
-        /// the login and returns 0 without a valid handle.
+        /// Like Disconnect, clears both the handle and _bConnected, so Connect2Server can log in
+        /// again.
         /// </summary>
         public void Logout()
         {
             if (_nClientDllHandler > 0) {
                 DataTransceiver.NV_Client_LogOut(_nClientDllHandler);
                 _nClientDllHandler = 0;
+                _bConnected = false;
             }
         }
 
@@ -546,10 +547,9 @@ namespace Communicate {
         {
             if (_nClientDllHandler > 0) {
                 // The target folder is created first because the native capture writes the file
-                // itself; a bare file name gives an empty directory, and Directory.Exists then
-                // returns false so CreateDirectory throws.
+                // itself; a bare file name has no folder to create.
                 string path = Path.GetDirectoryName(sFileName);
-                if (!Directory.Exists(path)) {
+                if (!string.IsNullOrEmpty(path) && !Directory.Exists(path)) {
                     Directory.CreateDirectory(path);
                 }
 
@@ -601,7 +601,7 @@ namespace Communicate {
         {
             if (_nClientDllHandler > 0) {
                 var path = Path.GetDirectoryName(pFileName);
-                if (!Directory.Exists(path)) {
+                if (!string.IsNullOrEmpty(path) && !Directory.Exists(path)) {
                     Directory.CreateDirectory(path);
                 }
 
