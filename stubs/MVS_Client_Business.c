@@ -10,7 +10,8 @@
  *   server.db     the SQLite database that SQL runs on; created when missing
  * A caller's time ("2026-12-13 08:00:00") is compared by its digits with a file's 14-digit stamp.
  * Every answer is computed from the call and that folder. Callbacks are called from inside the
- * call that causes them, before it returns.
+ * call that causes them, before it returns. It holds at most 256 logins, handles and tasks at
+ * once; what a login opened or was given ends with it, and everything ends with Uninitialize.
  *
  * Error codes (nonzero answers of the int functions; the bool functions answer false):
  *   0x01 not initialized          0x02 invalid parameter        0x03 unknown user
