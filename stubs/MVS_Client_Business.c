@@ -405,6 +405,16 @@ static int ListStored(const char *sDeviceID, int nFileKind, const char *sStartTi
     return nCount;
 }
 
+/* The recordings of one channel between the two times, for replay and download by time: 0 with at least one, else an error code. */
+static int ListChannelRecordings(int hLogin, const char *sDeviceID, int nChannel, const char *sStartTime, const char *sEndTime, s_StoredFile **ppFiles, int *pnCount)
+{
+    int nResult = CheckDevice(hLogin, sDeviceID, nChannel, NULL);
+    if (nResult == 0 && (*pnCount = ListStored(sDeviceID, FILE_RECORDING, sStartTime, sEndTime, NULL, nChannel, ppFiles)) == 0) {
+        nResult = ERR_NOT_STORED;
+    }
+    return nResult;
+}
+
 /* Gives the login a task of that kind in *pnTaskId; a finished one raises task finished. */
 static int StartTask(int hLogin, int nKind, const char *sDeviceID, int *pnTaskId, int bFinished)
 {
@@ -926,10 +936,7 @@ int NV_Client_CancelDownloadRemoteImageFile(int hLogin, int nTaskID)
 int NV_Client_TimeRecordReplay(int hLogin, const char *pDeviceID, int nChannelIndex, const char *pStartTime, const char *pEndTime, int nStartTimestamp, int nRecordType, int bIFrame, int bCenter, int *nTaskID, int dwTimeout, void *hPlayWnd)
 {
     s_StoredFile *pFiles = NULL;
-    int nCount = 0, nLength = 0, i, nResult = CheckDevice(hLogin, pDeviceID, nChannelIndex, NULL);
-    if (nResult == 0 && (nCount = ListStored(pDeviceID, FILE_RECORDING, pStartTime, pEndTime, NULL, nChannelIndex, &pFiles)) == 0) {
-        nResult = ERR_NOT_STORED;
-    }
+    int nCount = 0, nLength = 0, i, nResult = ListChannelRecordings(hLogin, pDeviceID, nChannelIndex, pStartTime, pEndTime, &pFiles, &nCount);
     if (nResult == 0) {
         nResult = StartTask(hLogin, KIND_REPLAY, pDeviceID, nTaskID, 0);
     }
@@ -960,10 +967,7 @@ int NV_Client_CloseTimeRecordReplay(int hLogin, int nTaskID)
 int NV_Client_TimeRecordDownload(int hLogin, const char *pDeviceID, int nChannelIndex, const char *pStartTime, const char *pEndTime, int nRecordType, int bIFrame, int bCenter, int *nTaskID, int dwTimeout, const char *pStoreFileName)
 {
     s_StoredFile *pFiles = NULL;
-    int nCount = 0, nResult = CheckDevice(hLogin, pDeviceID, nChannelIndex, NULL);
-    if (nResult == 0 && (nCount = ListStored(pDeviceID, FILE_RECORDING, pStartTime, pEndTime, NULL, nChannelIndex, &pFiles)) == 0) {
-        nResult = ERR_NOT_STORED;
-    }
+    int nCount = 0, nResult = ListChannelRecordings(hLogin, pDeviceID, nChannelIndex, pStartTime, pEndTime, &pFiles, &nCount);
     if (nResult == 0) {
         nResult = CopyStored(hLogin, pDeviceID, pFiles, nCount, 0, pStoreFileName);
     }
