@@ -89,14 +89,7 @@ namespace Communicate.Tests {
             string sPicture = Path.Combine(_sServerDir, "pictures", "day", "shot.bmp");
             Assert.True(_transceiver.CapturePicture(sPicture, nPlayHandle));
             Assert.Equal("BM", Encoding.ASCII.GetString(File.ReadAllBytes(sPicture), 0, 2));
-            string sCurrentDirectory = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = _sServerDir;
-            try {
-                Assert.True(_transceiver.CapturePicture("bare.bmp", nPlayHandle));
-            }
-            finally {
-                Environment.CurrentDirectory = sCurrentDirectory;
-            }
+            InServerDir(() => Assert.True(_transceiver.CapturePicture("bare.bmp", nPlayHandle)));
             Assert.True(File.Exists(Path.Combine(_sServerDir, "bare.bmp")));
         }
 

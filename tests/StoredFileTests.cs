@@ -78,6 +78,8 @@ namespace Communicate.Tests {
             Assert.True(_transceiver.ImageRemoteCapture("D002", 1, sPicture, 0, 0, ref nTaskId));
             Assert.Equal("BM", Encoding.ASCII.GetString(File.ReadAllBytes(sPicture), 0, 2));
             Assert.False(_transceiver.ImageRemoteCapture("D002", 2, sPicture, 0, 0, ref nTaskId));
+            InServerDir(() => Assert.True(_transceiver.ImageRemoteCapture("D002", 1, "bare.bmp", 0, 0, ref nTaskId)));
+            Assert.True(File.Exists(Path.Combine(_sServerDir, "bare.bmp")));
 
             Assert.True(_transceiver.ImageFindRemoteFile("D001", cnsStart, "2026-12-13 16:00:00", "0", ref nQueryTaskId));
             Assert.Equal(new[] { "5 D001 0 20261213084500_0.jpg 7", "6 D001 -1 1" }, _lstItems);

@@ -68,6 +68,21 @@ namespace Communicate.Tests {
             return _transceiver.Connect2Server("127.0.0.1", 6605, sUserName, sPwd, ref nUserType);
         }
 
+        /// <summary>
+        /// Makes a call with the data folder as the current folder, so a bare file name lands there.
+        /// </summary>
+        protected void InServerDir(Action fnCall)
+        {
+            string sCurrentDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _sServerDir;
+            try {
+                fnCall();
+            }
+            finally {
+                Environment.CurrentDirectory = sCurrentDirectory;
+            }
+        }
+
         public void Dispose()
         {
             _transceiver.Disconnect();
