@@ -186,7 +186,6 @@ namespace Communicate {
         /// </summary>
         public bool DownloadRemoteFile(string pDeviceID, int nFileSize, string pSavePath, string pFileName, int nPosition, ref int nTaskID, bool bIsServer)
         {
-            var result = false;
             if (_nClientDllHandler > 0) {
                 int retVal = DataTransceiver.NV_Client_DownloadRemoteFile(_nClientDllHandler, pDeviceID, pFileName, nPosition, pSavePath, ref nTaskID, bIsServer);
                 if (retVal == 0) {
@@ -194,12 +193,11 @@ namespace Communicate {
                 }
                 DataTransceiver.ErrMsgBox("NV_Client_DownloadRemoteFile", retVal);
             }
-            return result;
+            return false;
         }
 
         public bool CancelDownloadRemoteFile(int nTaskID)
         {
-            var result = false;
             if (_nClientDllHandler > 0) {
                 int retVal = DataTransceiver.NV_Client_CancelDownloadRemoteFile(_nClientDllHandler, nTaskID);
                 if (retVal == 0) {
@@ -207,7 +205,7 @@ namespace Communicate {
                 }
                 DataTransceiver.ErrMsgBox("NV_Client_CancelDownloadRemoteFile", retVal);
             }
-            return result;
+            return false;
         }
 
         public bool StartAudioBroadcast(string pstrDeviceIDList)
@@ -256,7 +254,6 @@ namespace Communicate {
 
         public bool GetFlowRate(ref ulong nFlowRate)
         {
-            var result = false;
             if (_nClientDllHandler > 0) {
                 int retVal = DataTransceiver.NV_Client_GetFlowRateCounter(_nClientDllHandler, ref nFlowRate);
                 if (retVal == 0) {
@@ -264,7 +261,7 @@ namespace Communicate {
                 }
                 DataTransceiver.ErrMsgBox("NV_Client_GetFlowRateCounter", retVal);
             }
-            return result;
+            return false;
         }
 
         public bool FindGpsTrackFile(string pDeviceID, string pStartTime, string pEndTime, int nType, ref int nQueryTaskId)
@@ -280,7 +277,6 @@ namespace Communicate {
 
         public bool DownloadGpsTrackFile(string pDeviceID, string pFileName, int nPosition, string pStoreFileName, ref int nTaskID)
         {
-            var result = false;
             if (_nClientDllHandler > 0) {
                 int retVal = DataTransceiver.NV_Client_DownloadGpsTrackFile(_nClientDllHandler, pDeviceID, pFileName, nPosition, pStoreFileName, ref nTaskID);
                 if (retVal == 0) {
@@ -288,12 +284,11 @@ namespace Communicate {
                 }
                 DataTransceiver.ErrMsgBox("NV_Client_DownloadGpsTrackFile", retVal);
             }
-            return result;
+            return false;
         }
 
         public bool CancelDownloadGpsTrackFile(int nTaskID)
         {
-            var result = false;
             if (_nClientDllHandler > 0) {
                 int retVal = DataTransceiver.NV_Client_CancelDownloadGpsTrackFile(_nClientDllHandler, nTaskID);
                 if (retVal == 0) {
@@ -301,7 +296,7 @@ namespace Communicate {
                 }
                 DataTransceiver.ErrMsgBox("NV_Client_CancelDownloadGpsTrackFile", retVal);
             }
-            return result;
+            return false;
         }
 
         public bool PTZControl(string pDeviceID, int nChannel, int nPTZCommand, int nResver1, int nResver2)
@@ -631,9 +626,7 @@ namespace Communicate {
         public int ImageDownloadRemoteFile(string pDeviceID, string pFileName, int nPosition, string pStoreFileName, ref int nTaskID)
         {
             if (_nClientDllHandler > 0) {
-                var retVal = -1;
-                retVal = DataTransceiver.NV_Client_DownloadRemoteImageFile(_nClientDllHandler, pDeviceID, pFileName, nPosition, pStoreFileName, ref nTaskID);
-                return retVal;
+                return DataTransceiver.NV_Client_DownloadRemoteImageFile(_nClientDllHandler, pDeviceID, pFileName, nPosition, pStoreFileName, ref nTaskID);
             }
             return -1;
         }
