@@ -1,4 +1,3 @@
-using Communicate;
 using System;
 using System.Runtime.InteropServices;
 

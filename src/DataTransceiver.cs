@@ -40,7 +40,7 @@ namespace Communicate {
             NV_Client_InitializeEx(nSendBufLen, nRecvBufLen, bReceivedTimeoutControl, receivedTimeout, bSendHeartBeat, heartBeatInterval);
             // The LED protocol library is always initialized with the KDR_HL201 type, and the
             // return value is not checked, so _hadInitLEDDll is set even if initialization failed.
-            MVS_LEDProtocol_Initialize(MVS_LEDProtocol_ProtocolType.MVS_LEDProtocol_ProtocolType_KDR_HL201, (IntPtr)0);
+            MVS_LEDProtocol_Initialize(MVS_LEDProtocol_ProtocolType.MVS_LEDProtocol_ProtocolType_KDR_HL201, IntPtr.Zero);
             _hadInitLEDDll = true;
             _nRequestTimeout = nTimeout;
             // These delegates are stored in fields so the native library keeps calling live
