@@ -113,17 +113,17 @@ namespace Communicate {
         /// </summary>
         public int StartRealPlay(string sDeviceID, int nChannelID, IntPtr hWnd)
         {
-            var result = 0;
+            var nPlayHandle = 0;
             if (_nClientDllHandler > 0 && !string.IsNullOrEmpty(sDeviceID) && nChannelID > -1) {
                 // Media type 1 is passed with no data callback, so the library draws straight into
                 // hWnd and no raw frames reach managed code.
                 int nMediaType = 1;
-                int retVal = DataTransceiver.NV_Client_OpenVideo(sDeviceID, nChannelID, (byte)nMediaType, hWnd, _nRequestTimeout, _nClientDllHandler, ref result, null, 0, 0);
+                int retVal = DataTransceiver.NV_Client_OpenVideo(sDeviceID, nChannelID, (byte)nMediaType, hWnd, _nRequestTimeout, _nClientDllHandler, ref nPlayHandle, null, 0, 0);
                 if (retVal != 0) {
                     DataTransceiver.ErrMsgBox("NV_Client_OpenVideo", retVal);
                 }
             }
-            return result;
+            return nPlayHandle;
         }
 
         public void StopRealPlay(int nPlayHandle)
